@@ -1,0 +1,8 @@
+namespace BrinoNia.Launcher.Runtime.Interfaces
+{
+    public interface ISteamworksProvider
+    {
+        bool OwnGame(string steamID);
+        void OpenUrl(string url);
+    }
+}
