@@ -21,10 +21,10 @@ namespace Example
     {
         public static void Main()
         {
-            using var server = new StoreServer("http://127.0.0.1:5080/", Path.Combine(AppContext.BaseDirectory, "www"));
+            const string server = "http://127.0.0.1:5080";
+            using var storeServer = new StoreServer(server + "/", Path.Combine(AppContext.BaseDirectory, "www"));
             if (Environment.GetEnvironmentVariable("UNITY_URL_REDIRECT") == null)
-                Environment.SetEnvironmentVariable("UNITY_URL_REDIRECT",
-                    "https://store.steampowered.com=http://127.0.0.1:5080;https://steamcdn-a.akamaihd.net=http://127.0.0.1:5080");
+                Environment.SetEnvironmentVariable("UNITY_URL_REDIRECT", $"https://store.steampowered.com={server};https://steamcdn-a.akamaihd.net={server}");
 
             BuildLauncherPrefab();
             Make("LauncherButton", null, typeof(Button), typeof(LauncherButton));

@@ -266,8 +266,11 @@ namespace UnityEngine
         public static ResourceRequest LoadAsync<T>(string path) where T : Object
         {
             var request = new ResourceRequest();
-            Host.loads.Add(() => request.asset = Host.prefabs.TryGetValue(path, out var prefab) ? prefab.GetComponent<T>() : null);
-            Host.loads.Add(request.Complete);
+            Host.loads.Add(() =>
+            {
+                request.asset = Host.prefabs.TryGetValue(path, out var prefab) ? prefab.GetComponent<T>() : null;
+                request.Complete();
+            });
             return request;
         }
     }
@@ -346,7 +349,7 @@ namespace UnityEngine
             foreach (var load in finished)
                 load();
             foreach (var behaviour in objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components).OfType<MonoBehaviour>().ToArray())
-                if (behaviour.enabled && behaviour.awoken && behaviour != null)
+                if (behaviour.enabled && behaviour.awoken)
                     Call(behaviour, "Update");
             foreach (var coroutine in waiting)
                 if (coroutines.Contains(coroutine) && (coroutine.owner == null || !coroutine.owner.gameObject.activeInHierarchy || !coroutine.Step()))
