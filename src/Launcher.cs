@@ -139,6 +139,7 @@ namespace BrinoNia.Launcher.Runtime
 
             Settings settings = GetSettings();
             title.text = title.text.Replace("{0}", settings.PublisherName);
+            title.GetComponent<Button>().onClick.RemoveAllListeners();
             title.GetComponent<Button>().onClick.AddListener(() => OpenPublisherWebsite(settings.PublisherWebsite));
 
             skipButtonText.text = _exitGame ? "EXIT" : "OK";
@@ -199,6 +200,7 @@ namespace BrinoNia.Launcher.Runtime
 
             foreach (Transform child in appContainer)
                 Destroy(child.gameObject);
+            appContainer.DetachChildren();
 
             int spritesToShow = settings.BannersToShow;
 

@@ -61,8 +61,8 @@ namespace BrinoNia.Launcher.Runtime
                 yield return DownloadFileToTemp(graphicURL, $"{steamAppsId.ID}.jpg", true);
             }
 
-            while (s_downloadedGraphics != steamAppsIds.Length)
-                yield return null;
+            if (s_downloadedGraphics != steamAppsIds.Length)
+                yield break;
 
             MoveFilesFromTempToDirectory(launcherDirectoryPath, true);
         }

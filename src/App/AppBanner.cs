@@ -81,7 +81,7 @@ namespace BrinoNia.Launcher.Runtime.App
                     image.texture = DownloadHandlerTexture.GetContent(request);
                     image.enabled = true;
                 }
-                else
+                else if (graphicsDirectory != Launcher.StreamingAssetsPath)
                     yield return LoadSprite(steamID, Launcher.StreamingAssetsPath);
             }
         }

@@ -43,6 +43,8 @@ namespace UnityEngine.UI
 
             public void AddListener(Action call) => _listeners += call;
 
+            public void RemoveAllListeners() => _listeners = null;
+
             // The host's click.
             public void Invoke() => _listeners?.Invoke();
         }

@@ -135,6 +135,8 @@ namespace UnityEngine
             parent?.children.Add(this);
         }
 
+        public void DetachChildren() => children.ToList().ForEach(child => child.SetParent(null));
+
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 

@@ -176,6 +176,7 @@ namespace BrinoNia.Launcher.Runtime.Tests
             foreach (string file in new[] { "1.jpg", "2.jpg", "3.jpg" })
                 File.Delete(Persistent(file));
             Assert.False(Launcher.Show(false, this, this));
+            Assert.False(Launcher.Show(false, this, this));
             Assert.False(Content().activeSelf);
         }
 
@@ -232,6 +233,8 @@ namespace BrinoNia.Launcher.Runtime.Tests
         public void Title_OpensPublisherWebsiteAndChangesColourOnHover()
         {
             StartAndDownload();
+            Launcher.Show(false, this, this);
+            Launcher.Close();
             Launcher.Show(false, this, this);
             var text = Find("Title").GetComponent<Text>();
             Color color = text.color;
