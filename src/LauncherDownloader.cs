@@ -18,7 +18,7 @@ namespace BrinoNia.Launcher.Runtime
         /// </summary>
         private static int s_downloadedGraphics;
 
-        private static string LauncherTempPath => Path.Combine(Application.temporaryCachePath, "Launcher");
+        private static string LauncherTempPath => Path.Combine(Application.temporaryCachePath, Launcher.FolderName);
 
         private static string s_settingsUrl;
 
@@ -98,11 +98,11 @@ namespace BrinoNia.Launcher.Runtime
                     yield return null;
 
                 if (string.IsNullOrEmpty(request.error))
-                    SaveGraphicToFile(fullFileName, count, request.downloadHandler.data);
+                    SaveFileToTemp(fullFileName, count, request.downloadHandler.data);
             }
         }
 
-        private static void SaveGraphicToFile(string fullFileName, bool count, byte[] data)
+        private static void SaveFileToTemp(string fullFileName, bool count, byte[] data)
         {
             string path = Path.Combine(LauncherTempPath, fullFileName);
 
