@@ -84,10 +84,10 @@ namespace BrinoNia.Launcher.Runtime
         {
             var resourceRequest = Resources.LoadAsync<Launcher>(Path.Combine(FolderName, FolderName));
 
-            resourceRequest.completed += (operation) => OnLauncherInstantiated(resourceRequest.asset);
+            resourceRequest.completed += (operation) => OnLauncherLoaded(resourceRequest.asset);
         }
 
-        private static void OnLauncherInstantiated(Object obj)
+        private static void OnLauncherLoaded(Object obj)
         {
             if (obj is Launcher)
                 DontDestroyOnLoad(Instantiate(obj));
