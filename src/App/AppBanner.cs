@@ -98,7 +98,7 @@ namespace BrinoNia.Launcher.Runtime.App
 
         private void OnClickAction()
         {
-            string trackingPath = $"{_path}" + $"/?utm_source=pellatia_{_gameId}" + $"&snr=pellatia_{_gameId}";
+            string trackingPath = $"{_path}/?utm_source=pellatia_{_gameId}&snr=pellatia_{_gameId}";
 
             LauncherUtilities.OpenUrl(trackingPath, _steamworksProvider);
 

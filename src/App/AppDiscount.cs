@@ -71,9 +71,9 @@ namespace BrinoNia.Launcher.Runtime.App
 
             if (discount_index > 0)
             {
-                int discount_percent_index = response.IndexOf(':', discount_index);
+                int colon_index = response.IndexOf(':', discount_index);
 
-                string discounted_percentage_string = response.Remove(0, discount_percent_index + 1);
+                string discounted_percentage_string = response.Remove(0, colon_index + 1);
                 discounted_percentage_string = discounted_percentage_string.Remove(discounted_percentage_string.IndexOf(','));
 
                 int.TryParse(discounted_percentage_string, out discount);
